@@ -45,6 +45,73 @@ public static class HarmonyPatch_DrawScabbard
         scabbardMat = null;
         scabbardDraftedMat = null;
     }
+
+    [HarmonyPostfix]
+    public static void Postfix(Pawn pawn, Vector3 drawPos, Rot4 facing)
+    {
+        ThingWithComps weapon = pawn.equipment?.Primary;
+        if (weapon == null || weapon.def.defName != "Murasama") return;
+
+        CompMurasamaAnimator comp = weapon.TryGetComp<CompMurasamaAnimator>();
+        if (comp == null) return;
+        comp.InitializeCustoms();
+        if (!comp.customDrawScabbard) return;
+
+        // Drafted pawns use the second sprite and its own per-facing values.
+        bool drafted = pawn.Drafted;
+        Texture2D tex = drafted ? comp.ScabbardDraftedTex : comp.ScabbardTex;
+        if (tex == null) return;
+
+        int f = facing.AsInt;
+        Mesh[][] meshes = drafted ? scabbardDraftedMeshes : scabbardMeshes;
+        if (meshes[f] == null)
+        {
+            // The scabbard sheet holds a single frame.
+            meshes[f] = new Mesh[1];
+            meshes[f][0] = HarmonyPatch_DrawEquipment.MakeQuadMesh(1f, 1f, 0f, 1f,
+                drafted ? comp.customScabbardDraftedFlips[f] : comp.customScabbardFlips[f],
+                drafted ? comp.customScabbardDraftedTapers[f] : comp.customScabbardTapers[f]);
+        }
+
+        Material mat;
+        if (drafted)
+        {
+            if (scabbardDraftedMat == null || scabbardDraftedMat.mainTexture != tex)
+                scabbardDraftedMat = new Material(ShaderDatabase.Cutout) { mainTexture = tex };
+            mat = scabbardDraftedMat;
+        }
+        else
+        {
+            if (scabbardMat == null || scabbardMat.mainTexture != tex)
+                scabbardMat = new Material(ShaderDatabase.Cutout) { mainTexture = tex };
+            mat = scabbardMat;
+        }
+
+        Vector2 off = drafted ? comp.customScabbardDraftedOffsets[f] : comp.customScabbardOffsets[f];
+        float rot = drafted ? comp.customScabbardDraftedRots[f] : comp.customScabbardRots[f];
+        bool inFront = drafted ? comp.customScabbardDraftedFronts[f] : comp.customScabbardFronts[f];
+        Vector3 loc = drawPos;
+        loc.x += off.x;
+        loc.z += off.y;
+        loc.y += inFront ? 0.04f : -0.04f;
+        float size = comp.customScabbardSize;
+
+        Graphics.DrawMesh(meshes[f][0],
+            Matrix4x4.TRS(loc, Quaternion.AngleAxis(rot, Vector3.up), new Vector3(size, 0f, size)),
+            mat, 0);
+
+        // The aura needs the bundle material; without the bundle it is skipped.
+        if (MurasamaMod.MatAura != null)
+        {
+            if (auraMesh == null) auraMesh = MeshMakerPlanes.NewPlaneMesh(2f);
+            if (auraProps == null) auraProps = new MaterialPropertyBlock();
+            auraProps.SetColor("_Color", new Color(1f, 0.2f, 0.2f, 0.5f));
+            Vector3 auraLoc = drawPos;
+            auraLoc.y -= 0.05f;
+            Graphics.DrawMesh(auraMesh, Matrix4x4.TRS(auraLoc, Quaternion.identity, new Vector3(1f, 1f, 1f)),
+                MurasamaMod.MatAura, 0, null, 0, auraProps);
+        }
+    }
 }
 
 [HarmonyPatch(typeof(PawnRenderUtility), "DrawCarriedWeapon")]
