@@ -865,6 +865,7 @@ namespace Murasama
             Scribe_Values.Look(ref customDashImpactParticleCount, "customDashImpactParticleCount", 25);
             Scribe_Values.Look(ref customDashImpactParticleSize, "customDashImpactParticleSize", 1f);
             Scribe_Values.Look(ref customDashImpactParticleVelocity, "customDashImpactParticleVelocity", 5f);
+            Scribe_Values.Look(ref customMirrorDistortion, "customMirrorDistortion", 0.012f);
 
             // Runs in the post-load pass after every value has been read, so def values fill in
             // only for saves that never copied them.

@@ -378,7 +378,7 @@ namespace Verse
         public void RemoveHediff(Hediff h) => hediffSet.hediffs.Remove(h);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void PreApplyDamage(DamageInfo dinfo, out bool absorbed) => absorbed = false;
+        public void PreApplyDamage(ref DamageInfo dinfo, out bool absorbed) => absorbed = false;
     }
 
     public class Pawn_EquipmentTracker : IThingHolder
@@ -527,7 +527,7 @@ namespace Verse
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void PreApplyDamage(ref DamageInfo dinfo, out bool absorbed)
         {
-            health.PreApplyDamage(dinfo, out absorbed);
+            health.PreApplyDamage(ref dinfo, out absorbed);
         }
 
         protected override void ApplyDamage(DamageInfo dinfo)
