@@ -69,27 +69,17 @@ public static class HarmonyPatch_DrawScabbard
             // The scabbard sheet holds a single frame.
             meshes[f] = new Mesh[1];
             meshes[f][0] = HarmonyPatch_DrawEquipment.MakeQuadMesh(1f, 1f, 0f, 1f,
-                drafted ? comp.customScabbardDraftedFlips[f] : comp.customScabbardFlips[f],
-                drafted ? comp.customScabbardDraftedTapers[f] : comp.customScabbardTapers[f]);
+                (drafted ? comp.customScabbardDraftedFlips : comp.customScabbardFlips)[f],
+                (drafted ? comp.customScabbardDraftedTapers : comp.customScabbardTapers)[f]);
         }
 
-        Material mat;
-        if (drafted)
-        {
-            if (scabbardDraftedMat == null || scabbardDraftedMat.mainTexture != tex)
-                scabbardDraftedMat = new Material(ShaderDatabase.Cutout) { mainTexture = tex };
-            mat = scabbardDraftedMat;
-        }
-        else
-        {
-            if (scabbardMat == null || scabbardMat.mainTexture != tex)
-                scabbardMat = new Material(ShaderDatabase.Cutout) { mainTexture = tex };
-            mat = scabbardMat;
-        }
+        ref Material mat = ref drafted ? ref scabbardDraftedMat : ref scabbardMat;
+        if (mat == null || mat.mainTexture != tex)
+            mat = new Material(ShaderDatabase.Cutout) { mainTexture = tex };
 
-        Vector2 off = drafted ? comp.customScabbardDraftedOffsets[f] : comp.customScabbardOffsets[f];
-        float rot = drafted ? comp.customScabbardDraftedRots[f] : comp.customScabbardRots[f];
-        bool inFront = drafted ? comp.customScabbardDraftedFronts[f] : comp.customScabbardFronts[f];
+        Vector2 off = (drafted ? comp.customScabbardDraftedOffsets : comp.customScabbardOffsets)[f];
+        float rot = (drafted ? comp.customScabbardDraftedRots : comp.customScabbardRots)[f];
+        bool inFront = (drafted ? comp.customScabbardDraftedFronts : comp.customScabbardFronts)[f];
         Vector3 loc = drawPos;
         loc.x += off.x;
         loc.z += off.y;
@@ -104,8 +94,11 @@ public static class HarmonyPatch_DrawScabbard
         if (MurasamaMod.MatAura != null)
         {
             if (auraMesh == null) auraMesh = MeshMakerPlanes.NewPlaneMesh(2f);
-            if (auraProps == null) auraProps = new MaterialPropertyBlock();
-            auraProps.SetColor("_Color", new Color(1f, 0.2f, 0.2f, 0.5f));
+            if (auraProps == null)
+            {
+                auraProps = new MaterialPropertyBlock();
+                auraProps.SetColor("_Color", new Color(1f, 0.2f, 0.2f, 0.5f));
+            }
             Vector3 auraLoc = drawPos;
             auraLoc.y -= 0.05f;
             Graphics.DrawMesh(auraMesh, Matrix4x4.TRS(auraLoc, Quaternion.identity, new Vector3(1f, 1f, 1f)),

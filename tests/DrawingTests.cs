@@ -12,7 +12,7 @@ namespace Murasama.Tests
         [Fact]
         public void PawnDrawingDrawsTheScabbardWithTheDraftedSpriteWhenDrafted()
         {
-            var s = new Session();
+            var s = JobTests.Start();
             s.Run("frame");
             Assert.Contains("Weapons/MurasamaHeld", Textures());
             s.Run("draft");
