@@ -346,10 +346,10 @@ public class Window_MurasamaEditor : Window
             list.Label("AoE Radius: " + comp.customAoeSize.ToString("F2"));
             comp.customAoeSize = list.Slider(comp.customAoeSize, 1f, 15f);
 
-            list.Label("AoE Arc (360 = Full Circle): " + comp.customAoeArc.ToString("F0") + "Â°");
+            list.Label("AoE Arc (360 = Full Circle): " + comp.customAoeArc.ToString("F0") + "°");
             comp.customAoeArc = list.Slider(comp.customAoeArc, 10f, 360f);
 
-            list.Label("Rotation Offset: " + comp.customAoeRotationOffset.ToString("F0") + "Â°");
+            list.Label("Rotation Offset: " + comp.customAoeRotationOffset.ToString("F0") + "°");
             comp.customAoeRotationOffset = list.Slider(comp.customAoeRotationOffset, -180f, 180f);
 
             // P0 shows the factor as a whole percentage, so 1.5 reads as 150 percent; the stored

@@ -23,5 +23,41 @@ namespace Murasama.Tests
             s.Run("frame");
             Assert.DoesNotContain(Textures(), t => t != null && t.StartsWith("Weapons/MurasamaHeld"));
         }
+
+        [Fact]
+        public void TheWeaponIsDrawnIdleAimedWithTheSlashOverlayAndAsFinishFramesWhileCountering()
+        {
+            var s = JobTests.Start(0.6f);
+            s.Run("frame");
+            Assert.Contains("Weapons/Murasama", Textures());
+            s.Run("cast");
+            s.Run("draft");
+            s.Run("attack 0");
+            s.Run("frame");
+            Assert.Contains("Weapons/MurasamaGlow", Textures());
+            Assert.Contains("Weapons/MuraBreakerSlash", Textures());
+            JobTests.Click(s, "Counterattack");
+            s.Run("frame");
+            Assert.Contains("Weapons/MurasamaFinish", Textures());
+            Assert.DoesNotContain("Weapons/Murasama", Textures());
+        }
+
+        [Fact]
+        public void TheDimensionSlashDrawsItsSlashesLinesShardsAndCracksOnTheMap()
+        {
+            var s = JobTests.Armed(1f);
+            JobTests.Click(s, "Dimension Slash");
+            var seen = new System.Collections.Generic.List<string>();
+            for (int i = 0; i < 47; i++)
+            {
+                s.Run("frame 0.1");
+                seen.AddRange(Textures());
+            }
+            Assert.Contains("Effects/Line", seen);
+            Assert.Contains("Weapons/MurasamaFinish", seen);
+            s.Run("frame 0.1 20");
+            Assert.DoesNotContain("Effects/Line", Textures());
+            Assert.Contains("Weapons/Murasama", Textures());
+        }
     }
 }

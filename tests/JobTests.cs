@@ -179,5 +179,56 @@ namespace Murasama.Tests
             Assert.Equal("Cannot use while parrying.", Gizmo(s, "Dimension Slash").disabledReason);
             Assert.False(Gizmo(s, "Parry").disabled);
         }
+
+        [Fact]
+        public void TheEditorOpensInGodModeDrawsEachTabEditsTheCompTestsASlashAndPrintsTheValues()
+        {
+            var s = Start();
+            s.Run("drop");
+            s.Run("select weapon");
+            Assert.Empty(s.weapon.GetGizmos().OfType<Command>());
+            s.Run("god on");
+            s.Run("click 0");
+            Assert.Contains(Find.WindowStack.Windows, w => w is Window_MurasamaEditor);
+            var tabs = new[] { ("Slash", "Slash Size"), ("Scab", "Scabbard Size"), ("Scab(D)", "Drafted - Offset X"), ("Idle", "Aim Angle"),
+                ("AoE", "AoE Radius"), ("Charge", "Charge Per Hit"), ("Dimen", "Slash Count"), ("Dash", "Dash Range") };
+            foreach (var (tab, label) in tabs)
+            {
+                s.Run($"press {tab}");
+                s.Run("frame 0.0167 2");
+                Assert.Contains(StandIn.Gui, g => g.StartsWith("Label " + label));
+            }
+            var comp = s.weapon.GetComp<CompMurasamaAnimator>();
+            s.Run("slide Dash Range: =22");
+            s.Run("frame");
+            Assert.Equal(22f, comp.customDashRange);
+            s.Run("press Trigger Test Slash");
+            s.Run("frame");
+            Assert.True(comp.IsSlashing);
+            s.Run("press Print ALL Values to Log");
+            Assert.Contains("<dashRange>22", s.Run("frame"));
+        }
+
+        [Fact]
+        public void SavingAndLoadingKeepsTheCompsValues()
+        {
+            var s = Start();
+            var comp = s.weapon.GetComp<CompMurasamaAnimator>();
+            comp.customDashRange = 22f;
+            comp.customMirrorDistortion = 0.02f;
+            comp.customScabbardRots[2] = 45f;
+            comp.customDashDurationTicks = 9;
+            comp.customDrawScabbard = false;
+            string file = System.IO.Path.GetTempFileName();
+            s.Run($"save {file}");
+            s.Run($"load {file}");
+            var loaded = s.weapon.GetComp<CompMurasamaAnimator>();
+            Assert.NotSame(comp, loaded);
+            Assert.Equal(22f, loaded.customDashRange);
+            Assert.Equal(0.02f, loaded.customMirrorDistortion);
+            Assert.Equal(45f, loaded.customScabbardRots[2]);
+            Assert.Equal(9, loaded.customDashDurationTicks);
+            Assert.False(loaded.customDrawScabbard);
+        }
     }
 }
