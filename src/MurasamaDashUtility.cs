@@ -162,9 +162,9 @@ namespace Murasama
                         .Where(x => (x is Pawn || x is Building) && !dash.hitThings.Contains(x))
                         .ToList();
 
-                    // Impact effects run only when the target cell holds a pawn or building not
-                    // already recorded in hitThings.
-                    bool struckSomething = false;
+                    // Impact effects run when the target cell holds a pawn or building, whether the
+                    // path scan already struck it or it is struck here.
+                    bool struckSomething = dash.targetCell.GetThingList(dash.pawn.Map).Any(x => x != dash.pawn && dash.hitThings.Contains(x));
                     foreach (var thing in hitThingsInTarget)
                     {
                         if (thing == dash.pawn) continue;

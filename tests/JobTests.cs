@@ -126,7 +126,7 @@ namespace Murasama.Tests
         }
 
         [Fact]
-        public void ScarletDashRunsAlongTheLineToTheWallAndHitsOnTheWay()
+        public void ScarletDashRunsAlongTheLineToTheWallHitsOnTheWayAndBurstsAtAStruckTarget()
         {
             var s = Armed(0.5f);
             int raider = s.hostiles[0].HitPoints;
@@ -140,6 +140,11 @@ namespace Murasama.Tests
             Assert.False(MurasamaDashUtility.IsDashing(s.colonist));
             Assert.Equal(new IntVec3(19, 0, 10), s.colonist.Position);
             Assert.True(s.hostiles[0].HitPoints < raider);
+            GameComponent_MurasamaHUD.charge = 0.5f;
+            Click(s, "Scarlet Dash", "12 12");
+            string impact = s.Run("frame 0.0167 20");
+            Assert.Equal(new IntVec3(12, 0, 12), s.colonist.Position);
+            Assert.Contains("MurasamaFireParticle", impact);
         }
 
         [Fact]
