@@ -43,7 +43,7 @@ namespace Murasama.Tests
         }
 
         [Fact]
-        public void TheDimensionSlashDrawsItsSlashesLinesShardsAndCracksOnTheMap()
+        public void TheDimensionSlashDrawsItsLinesOnTheMapAndTintsAndFlashesTheScreen()
         {
             var s = JobTests.Armed(1f);
             JobTests.Click(s, "Dimension Slash");
@@ -52,9 +52,12 @@ namespace Murasama.Tests
             {
                 s.Run("frame 0.1");
                 seen.AddRange(Textures());
+                seen.AddRange(StandIn.Gui.Where(g => g.Contains("(0, 0, 1920, 1080)")).Select(g => "screen " + g.Split("RGBA")[1]));
             }
             Assert.Contains("Effects/Line", seen);
             Assert.Contains("Weapons/MurasamaFinish", seen);
+            Assert.Contains(seen, x => x.StartsWith("screen (0.35, 0.55, 0.85"));
+            Assert.Contains("screen (1.00, 0.90, 0.90, 0.70)", seen);
             s.Run("frame 0.1 20");
             Assert.DoesNotContain("Effects/Line", Textures());
             Assert.Contains("Weapons/Murasama", Textures());
