@@ -58,9 +58,7 @@ namespace Murasama.Tests
         [Fact]
         public void SlashModeMeleeHitAddsChargeAndBonusDamage()
         {
-            var s = new Session();
-            GameComponent_MurasamaHUD.charge = 0f;
-            Rand.Seed = 1;
+            var s = JobTests.Start();
             s.Run("cast");
             Assert.True(CompAbilityEffect_MurasamaSlash.IsSlashModeActive(s.colonist));
             int before = s.hostiles[0].HitPoints;
