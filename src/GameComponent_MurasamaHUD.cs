@@ -228,11 +228,13 @@ public class GameComponent_MurasamaHUD : GameComponent
         var animComp = lastActiveAnimator;
 
         // ── Charge decay ──────────────────────────────────────────────────
-        if (!Find.TickManager.Paused)
+        // The hook runs for every GUI event of a frame; deltaTime is spent on the repaint alone.
+        bool repaint = Event.current.type == EventType.Repaint;
+        if (!Find.TickManager.Paused && repaint)
         {
             // Hold phase: when the timer runs out, subtracting 0.01 pushes charge below 1 so the
-            // next call takes the decay path. For example a 2 s timer at 60 fps lasts about 120
-            // calls.
+            // next frame takes the decay path. For example a 2 s timer at 60 fps lasts about 120
+            // frames.
             if (charge >= 1f && maxChargeTimer > 0f)
             {
                 maxChargeTimer -= Time.deltaTime;
@@ -240,7 +242,7 @@ public class GameComponent_MurasamaHUD : GameComponent
             }
             else if (charge > 0)
             {
-                // Despite its name this is the amount for this call: the comp's per-60-fps-frame
+                // Despite its name this is the amount for this frame: the comp's per-60-fps-frame
                 // decay times deltaTime * 60, e.g. 0.002 gives about 0.12 per second.
                 float decayPerSecond = animComp.customHudChargeDecay * (Time.deltaTime * 60f);
                 charge = Mathf.Max(0f, charge - decayPerSecond);
@@ -248,7 +250,7 @@ public class GameComponent_MurasamaHUD : GameComponent
         }
 
         // ── Lerp displayed charge toward actual charge ────────────────────
-        displayCharge = Mathf.Lerp(displayCharge, charge, CHARGE_LERP_SPEED * (Time.deltaTime * 60f));
+        if (repaint) displayCharge = Mathf.Lerp(displayCharge, charge, CHARGE_LERP_SPEED * (Time.deltaTime * 60f));
 
         // ── Advance animation timers ──────────────────────────────────────
         animTickCounter++;
@@ -261,7 +263,7 @@ public class GameComponent_MurasamaHUD : GameComponent
         }
 
         // Sine pulse: drives red blink when display lags behind actual charge
-        pulseTimer += Time.deltaTime * 5f;
+        if (repaint) pulseTimer += Time.deltaTime * 5f;
         // While the gap exceeds 0.05 the fill blinks; |sin(5t)| repeats about every 0.63 s.
         if (Mathf.Abs(charge - displayCharge) > 0.05f)
         {
