@@ -112,7 +112,9 @@ namespace Murasama
                     for (int i = 0; i < 3; i++)
                     {
                         // Stops once the target is destroyed, so at most three attacks are tried.
+                        // Each first ends the cooldown the swing before left.
                         if (instigator == null || instigator.Destroyed) break;
+                        pawn.stances.CancelBusyStanceHard();
                         pawn.meleeVerbs.TryMeleeAttack(instigator, null, false);
                     }
                 }

@@ -142,7 +142,8 @@ namespace Murasama
 {
     // Radius 1.5 covers the current cell and its eight neighbours. Each pawn or building is added
     // to hitThings before it is attacked, so it is struck at most once per dash even though the
-    // area is rescanned every tick.
+    // area is rescanned every tick. The cooldown of the last swing is ended before each attack, so
+    // every thing passed is struck.
     var thingsAlongPath = GenRadial.RadialDistinctThingsAround(currentCell, dash.pawn.Map, 1.5f, true)
         .Where(x => (x is Pawn || x is Building) && x != dash.pawn && !dash.hitThings.Contains(x))
         .ToList();
@@ -150,6 +151,7 @@ namespace Murasama
     foreach (var thing in thingsAlongPath)
     {
         dash.hitThings.Add(thing);
+        dash.pawn.stances.CancelBusyStanceHard();
         dash.pawn.meleeVerbs.TryMeleeAttack(thing, null);
     }
 }
@@ -169,6 +171,7 @@ namespace Murasama
                     {
                         if (thing == dash.pawn) continue;
                         dash.hitThings.Add(thing);
+                        dash.pawn.stances.CancelBusyStanceHard();
                         dash.pawn.meleeVerbs.TryMeleeAttack(thing, null);
                         struckSomething = true;
                     }

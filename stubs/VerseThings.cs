@@ -476,13 +476,25 @@ namespace Verse
         {
             if (target == null || !target.Spawned || !pawn.Spawned || target.Map != pawn.Map) return false;
             if (target.Position.DistanceTo(pawn.Position) > 1.5f) return false;
+            if (pawn.stances.FullBodyBusy) return false;
             Verb verb = verbToUse ?? pawn.equipment.Primary?.GetComp<CompEquippable>()?.PrimaryVerb ?? pawn.NativeVerb();
             if (verb == null) return false;
             lastAttackTick = Find.TickManager.TicksGame;
             lastAttackTarget = target;
             verb.TryStartCastOn(target);
+            // Hit or miss, the swing is followed by the tool's cooldown, shortened or lengthened by the weapon's stat.
+            float multiplier = verb.equipmentSource?.GetStatValue(StatDefOf.MeleeWeapon_CooldownMultiplier) ?? 1f;
+            pawn.stances.busyUntilTick = Find.TickManager.TicksGame + (int)(verb.tool.cooldownTime * multiplier * 60f + 0.5f);
             return true;
         }
+    }
+
+    /// <summary>Only the cooldown after a melee swing keeps the whole body busy here.</summary>
+    public class Pawn_StanceTracker
+    {
+        internal int busyUntilTick;
+        public bool FullBodyBusy => Find.TickManager.TicksGame < busyUntilTick;
+        public void CancelBusyStanceHard() => busyUntilTick = 0;
     }
 
     public class Pawn : ThingWithComps, IThingHolder
@@ -492,6 +504,7 @@ namespace Verse
         public Pawn_HealthTracker health;
         public Pawn_EquipmentTracker equipment;
         public Pawn_MeleeVerbs meleeVerbs;
+        public Pawn_StanceTracker stances = new Pawn_StanceTracker();
         public Pawn_PathFollower pather;
         public Pawn_JobTracker jobs;
         public Pawn_AbilityTracker abilities;

@@ -65,6 +65,12 @@ namespace Murasama.Tests
             var s = Armed(0.5f);
             s.Run("frame");
             Assert.Equal(0.498f, GameComponent_MurasamaHUD.charge, 4);
+            // The game calls the GUI hook for each event of a frame; only one frame's time passes.
+            UnityEngine.Event.current = new UnityEngine.Event { type = UnityEngine.EventType.Layout };
+            Current.Game.GetComponent<GameComponent_MurasamaHUD>().GameComponentOnGUI();
+            UnityEngine.Event.current = new UnityEngine.Event { type = UnityEngine.EventType.Repaint };
+            s.Run("frame");
+            Assert.Equal(0.496f, GameComponent_MurasamaHUD.charge, 4);
             Assert.Contains(StandIn.Gui, g => g.Contains("UI/SwordStanceBottom"));
             GameComponent_MurasamaHUD.AddCharge(1f, 2f);
             s.Run("frame 0.5 3");
@@ -130,6 +136,8 @@ namespace Murasama.Tests
         {
             var s = Armed(0.5f);
             int raider = s.hostiles[0].HitPoints;
+            var wall = s.map.listerThings.AllThings.First(t => t.def.defName == "Wall");
+            int wallHp = wall.HitPoints;
             Click(s, "Scarlet Dash", "25 10");
             Assert.Equal(0.1f, GameComponent_MurasamaHUD.charge, 4);
             Assert.True(MurasamaDashUtility.IsDashing(s.colonist));
@@ -140,6 +148,7 @@ namespace Murasama.Tests
             Assert.False(MurasamaDashUtility.IsDashing(s.colonist));
             Assert.Equal(new IntVec3(19, 0, 10), s.colonist.Position);
             Assert.True(s.hostiles[0].HitPoints < raider);
+            Assert.True(wall.HitPoints < wallHp);
             GameComponent_MurasamaHUD.charge = 0.5f;
             Click(s, "Scarlet Dash", "12 12");
             string impact = s.Run("frame 0.0167 20");
