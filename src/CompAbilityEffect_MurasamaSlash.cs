@@ -43,8 +43,8 @@ namespace Murasama
                 caster.health.AddHediff(hediff);
 
                 // Strict comparison: if the sound last played at tick 1000, it plays again only
-                // from tick 1151 on.
-                if (Find.TickManager.TicksGame > lastSoundTick + 150)
+                // from tick 1151 on, or at once in a game whose tick count is below 1000.
+                if (Find.TickManager.TicksGame > lastSoundTick + 150 || Find.TickManager.TicksGame < lastSoundTick)
                 {
                     var sound = SoundDef.Named("Murasama_LetsDance");
                     sound?.PlayOneShot(new TargetInfo(caster.Position, caster.Map));

@@ -619,14 +619,15 @@ public class DimensionSlashDrawer : MapComponent
                 // Full opacity until the last 40% of life, then fade out
                 var alpha = t > 0.4f ? 1f : t / 0.4f;
                 alpha = Mathf.Clamp01(alpha);
+                if (s.isPhase1) alpha *= Phase1GlobalAlpha;
                 if (alpha <= 0.01f) continue;
 
-                // On this path the fade is folded into the alpha of the material colour.
-                lineMat.color = new Color(s.color.r, s.color.g, s.color.b, s.color.a * alpha);
+                // On this path the fade is folded into the alpha of the colour given to each draw.
+                propBlock.SetColor("_Color", new Color(s.color.r, s.color.g, s.color.b, s.color.a * alpha));
 
                 var matrix = Matrix4x4.TRS(s.position, Quaternion.Euler(0f, s.rotation, 0f),
                     new Vector3(s.width, 1f, s.length));
-                Graphics.DrawMesh(lineMesh, matrix, lineMat, 0);
+                Graphics.DrawMesh(lineMesh, matrix, lineMat, 0, null, 0, propBlock);
             }
         }
     }
@@ -724,10 +725,10 @@ public class DimensionSlashDrawer : MapComponent
             }
             else if (lineMat != null)
             {
-                lineMat.color = c;
+                propBlock.SetColor("_Color", c);
                 // lineMesh is only created by the line-slash fallback, so the quad mesh stands in
                 // until a line slash has used that path.
-                Graphics.DrawMesh(lineMesh ?? quadMesh, matrix, lineMat, 0);
+                Graphics.DrawMesh(lineMesh ?? quadMesh, matrix, lineMat, 0, null, 0, propBlock);
             }
         }
     }

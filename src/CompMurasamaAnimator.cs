@@ -848,7 +848,7 @@ namespace Murasama
             Scribe_Values.Look(ref customAoeRotationOffset, "aoeRotationOffset", 0f);
             Scribe_Values.Look(ref customAoeDamageFactor, "aoeDamageFactor", 0.5f);
             Scribe_Values.Look(ref customAoeScaleX, "aoeScaleX", 1f);
-            Scribe_Values.Look(ref customAoeScaleZ, "customAoeScaleZ", 0f);
+            Scribe_Values.Look(ref customAoeScaleZ, "customAoeScaleZ", 1f);
             Scribe_Values.Look(ref customAoeHitBuildings, "customAoeHitBuildings", true);
             Scribe_Values.Look(ref customAoeHitFriends, "customAoeHitFriends", true);
             Scribe_Values.Look(ref customAoeShowDebug, "customAoeShowDebug", false);

@@ -468,10 +468,10 @@ public class Window_MurasamaEditor : Window
         if (list.ButtonText("Trigger Test Slash"))
         {
             var angle = 0f;
-            // Without a pawn holder the angle stays 0. With one, the angle is the flat direction
-            // from the pawn's draw position to the mouse on the map; AngleFlat ignores height, so
-            // a cursor three cells due east gives 90 degrees.
-            if (comp.ParentHolder is Pawn pawn)
+            // Unless a pawn has the weapon equipped the angle stays 0. Then the angle is the flat
+            // direction from the pawn's draw position to the mouse on the map; AngleFlat ignores
+            // height, so a cursor three cells due east gives 90 degrees.
+            if ((comp.ParentHolder as Pawn_EquipmentTracker)?.pawn is Pawn pawn)
             {
                 var mousePos = UI.MouseMapPosition();
                 var pawnPos = pawn.DrawPos;
