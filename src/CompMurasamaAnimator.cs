@@ -238,9 +238,9 @@ namespace Murasama
                 // Loops the weapon frames from the global tick, so it runs whether or not a slash
                 // is active, and copies with the same settings stay in step. Example: 5 ticks per
                 // frame, 4 frames and tick 23 give 23 / 5 = 4, and 4 % 4 = 0.
-                int framesPerTick = customWeaponTicksPerFrame > 0 ? customWeaponTicksPerFrame : 1;
+                int ticksPerFrame = customWeaponTicksPerFrame > 0 ? customWeaponTicksPerFrame : 1;
                 int frameCount = Props != null && Props.weaponFrameCount > 0 ? Props.weaponFrameCount : 1;
-                return (int)((Find.TickManager.TicksGame / framesPerTick) % frameCount);
+                return (int)((Find.TickManager.TicksGame / ticksPerFrame) % frameCount);
             }
         }
 

@@ -242,10 +242,10 @@ public class GameComponent_MurasamaHUD : GameComponent
             }
             else if (charge > 0)
             {
-                // Despite its name this is the amount for this frame: the comp's per-60-fps-frame
-                // decay times deltaTime * 60, e.g. 0.002 gives about 0.12 per second.
-                float decayPerSecond = animComp.customHudChargeDecay * (Time.deltaTime * 60f);
-                charge = Mathf.Max(0f, charge - decayPerSecond);
+                // The comp's per-60-fps-frame decay times deltaTime * 60, e.g. 0.002 gives about
+                // 0.12 per second.
+                float decayThisFrame = animComp.customHudChargeDecay * (Time.deltaTime * 60f);
+                charge = Mathf.Max(0f, charge - decayThisFrame);
             }
         }
 

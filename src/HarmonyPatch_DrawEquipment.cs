@@ -219,17 +219,17 @@ public static class HarmonyPatch_DrawEquipment
                     finishMat = new Material(ShaderDatabase.Cutout) { mainTexture = finishTex };
 
                 // West is 200..340°, the same range the normal aim path flips.
-                bool facingWest2 = aimAngle > 200f && aimAngle < 340f;
-                float angle2 = aimAngle - 90f;
-                if (facingWest2)
-                    angle2 += -180f - eq.def.equippedAngleOffset;
+                bool finishFacingWest = aimAngle > 200f && aimAngle < 340f;
+                float finishAngle = aimAngle - 90f;
+                if (finishFacingWest)
+                    finishAngle += -180f - eq.def.equippedAngleOffset;
                 else
-                    angle2 += eq.def.equippedAngleOffset;
+                    finishAngle += eq.def.equippedAngleOffset;
 
                 // Y scale is 0 because the mesh is flat; drawSize sets width and depth.
-                var scale2 = new Vector3(eq.Graphic.drawSize.x, 0f, eq.Graphic.drawSize.y);
-                Graphics.DrawMesh(facingWest2 ? finishMeshesFlip[finishFrame] : finishMeshes[finishFrame],
-                    Matrix4x4.TRS(drawLoc, Quaternion.AngleAxis(angle2, Vector3.up), scale2),
+                var finishScale = new Vector3(eq.Graphic.drawSize.x, 0f, eq.Graphic.drawSize.y);
+                Graphics.DrawMesh(finishFacingWest ? finishMeshesFlip[finishFrame] : finishMeshes[finishFrame],
+                    Matrix4x4.TRS(drawLoc, Quaternion.AngleAxis(finishAngle, Vector3.up), finishScale),
                     finishMat, 0);
             }
             return false;

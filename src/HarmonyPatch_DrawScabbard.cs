@@ -124,20 +124,20 @@ public static class HarmonyPatch_DrawCarriedWeapon
         animComp.InitializeCustoms(); // ensure custom arrays are populated
 
         // Rot4.AsInt yields 0..3, indexing the per-facing arrays.
-        int fIdx = facing.AsInt;
+        int facingIndex = facing.AsInt;
 
         // Per-facing idle offset
-        Vector2 off = animComp.customIdleOffsets[fIdx];
+        Vector2 off = animComp.customIdleOffsets[facingIndex];
         drawPos.x += off.x;
         drawPos.z += off.y;
 
-        float idleAngle = animComp.customIdleRots[fIdx];
+        float idleAngle = animComp.customIdleRots[facingIndex];
 
         // Set the flags so prefix of DrawEquipmentAiming uses the idle mesh
         HarmonyPatch_DrawEquipment.inIdleDraw = true;
         // These statics tell the aiming prefix to pick idleMeshes and apply idle front/back
         // layering for this facing.
-        HarmonyPatch_DrawEquipment.idleFacing = fIdx;
+        HarmonyPatch_DrawEquipment.idleFacing = facingIndex;
         // The finally block clears the flag even if drawing throws, so later aiming draws use
         // normal meshes.
         try

@@ -219,24 +219,24 @@ namespace Murasama
                         }
 
                         // 4. Glowing Embers Flecks (orange-red, rising high)
-                        var compLocal = dash.pawn.equipment?.Primary?.TryGetComp<CompMurasamaAnimator>();
+                        var murasamaComp = dash.pawn.equipment?.Primary?.TryGetComp<CompMurasamaAnimator>();
                         // Count, size and speed come from the weapon component, defaulting to 25
                         // particles, size 1 and speed 5.
-                        int pCount = compLocal?.customDashImpactParticleCount ?? 25;
-                        float pSize = compLocal?.customDashImpactParticleSize ?? 1.0f;
-                        float pVelo = compLocal?.customDashImpactParticleVelocity ?? 5.0f;
+                        int particleCount = murasamaComp?.customDashImpactParticleCount ?? 25;
+                        float particleSize = murasamaComp?.customDashImpactParticleSize ?? 1.0f;
+                        float particleVelocity = murasamaComp?.customDashImpactParticleVelocity ?? 5.0f;
 
-                        // Horizontal speed is 0.6 to 1.2 times pVelo, so 3 to 6 with the default,
+                        // Horizontal speed is 0.6 to 1.2 times particleVelocity, so 3 to 6 with the default,
                         // swung up to 30 degrees around the vertical axis. The vertical part is
                         // then replaced with a value from 1.5 to 3.5, and each fleck lives 0.4 to
                         // 0.8 in the air.
-                        for (int k = 0; k < pCount; k++)
+                        for (int k = 0; k < particleCount; k++)
                         {
                             // Radiate outwards in a cone along the direction of travel, with massive upward lift!
-                            Vector3 velocity = Quaternion.Euler(0f, Rand.Range(-30f, 30f), 0f) * ((dash.targetCell - dash.startCell).ToVector3().normalized * Rand.Range(pVelo * 0.6f, pVelo * 1.2f));
+                            Vector3 velocity = Quaternion.Euler(0f, Rand.Range(-30f, 30f), 0f) * ((dash.targetCell - dash.startCell).ToVector3().normalized * Rand.Range(particleVelocity * 0.6f, particleVelocity * 1.2f));
                             velocity.y = Rand.Range(1.5f, 3.5f); // Massive fountain eject upwards!
 
-                            var fleck = FleckMaker.GetDataStatic(impactPos + Rand.InsideUnitCircleVec3 * 0.3f, dash.pawn.Map, DefDatabase<FleckDef>.GetNamed("MurasamaFireParticle"), pSize * Rand.Range(0.8f, 1.5f));
+                            var fleck = FleckMaker.GetDataStatic(impactPos + Rand.InsideUnitCircleVec3 * 0.3f, dash.pawn.Map, DefDatabase<FleckDef>.GetNamed("MurasamaFireParticle"), particleSize * Rand.Range(0.8f, 1.5f));
                             fleck.velocity = velocity;
                             fleck.airTimeLeft = Rand.Range(0.4f, 0.8f);
                             fleck.instanceColor = new Color(1f, Rand.Range(0.1f, 0.4f), 0f, 0.9f); // Fiery red/orange crimson burst

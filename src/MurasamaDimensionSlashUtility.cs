@@ -518,12 +518,12 @@ namespace Murasama
 			// and ends at 40–100% of it. The end is then nudged by up to ±15% on each axis. With
 			// radius 13.5, that is a start within 4.05, an end at 5.4–13.5, and a jitter of
 			// ±2.025.
-			float angle1 = Rand.Range(0f, 360f) * Mathf.Deg2Rad;
-			float dist1  = Rand.Range(0f, radius * 0.3f);
-			float dist2  = Rand.Range(radius * 0.4f, radius);
+			float angle = Rand.Range(0f, 360f) * Mathf.Deg2Rad;
+			float startDist  = Rand.Range(0f, radius * 0.3f);
+			float endDist  = Rand.Range(radius * 0.4f, radius);
 
-			Vector3 start  = center + new Vector3(Mathf.Sin(angle1) * dist1, 0f, Mathf.Cos(angle1) * dist1);
-			Vector3 end    = center + new Vector3(Mathf.Sin(angle1) * dist2, 0f, Mathf.Cos(angle1) * dist2);
+			Vector3 start  = center + new Vector3(Mathf.Sin(angle) * startDist, 0f, Mathf.Cos(angle) * startDist);
+			Vector3 end    = center + new Vector3(Mathf.Sin(angle) * endDist, 0f, Mathf.Cos(angle) * endDist);
 			end           += new Vector3(Rand.Range(-radius * 0.15f, radius * 0.15f), 0f,
 										  Rand.Range(-radius * 0.15f, radius * 0.15f));
 

@@ -128,11 +128,11 @@ namespace Murasama
             {
                 foreach (var compProp in slashAbilityDef.comps)
                 {
-                    if (compProp is CompProperties_AbilityMurasamaSlash newProps)
+                    if (compProp is CompProperties_AbilityMurasamaSlash slashProps)
                     {
-                        slashDmg = newProps.slashDamage;
-                        armorPen = newProps.armorPenetration;
-                        burnDmg = newProps.burnDamage;
+                        slashDmg = slashProps.slashDamage;
+                        armorPen = slashProps.armorPenetration;
+                        burnDmg = slashProps.burnDamage;
                         break;
                     }
                 }

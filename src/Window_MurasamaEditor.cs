@@ -133,11 +133,11 @@ public class Window_MurasamaEditor : Window
             list.Label($"Animation Frames: {comp.customSlashFrameCount}");
             // The old value is kept so MarkMeshesDirty is called only when the slider actually
             // changed the count, not on every GUI pass.
-            var old = comp.customSlashFrameCount;
+            var oldFrameCount = comp.customSlashFrameCount;
             // The cast truncates the float slider, so a drag position of 12.8 stores 12; the top
             // value 30 is reached only at the far right end.
             comp.customSlashFrameCount = (int)list.Slider(comp.customSlashFrameCount, 1f, 30f);
-            if (old != comp.customSlashFrameCount)
+            if (oldFrameCount != comp.customSlashFrameCount)
             {
                 comp.MarkMeshesDirty();
             }
@@ -160,9 +160,9 @@ public class Window_MurasamaEditor : Window
             list.Label("Perspective Front/Back (Taper): " + comp.customSlashTaperX.ToString("F2"));
             // Taper runs from -1 to 1. A change triggers MarkMeshesDirty through the same
             // compare-before-and-after pattern as the frame count.
-            var old2 = comp.customSlashTaperX;
+            var oldTaper = comp.customSlashTaperX;
             comp.customSlashTaperX = list.Slider(comp.customSlashTaperX, -1f, 1f);
-            if (old2 != comp.customSlashTaperX)
+            if (oldTaper != comp.customSlashTaperX)
             {
                 comp.MarkMeshesDirty();
             }
@@ -173,25 +173,25 @@ public class Window_MurasamaEditor : Window
             // South, East, North, West, which differs from the AsInt order used to index the
             // arrays.
             list.Label("Select Facing (Draft pawn to test):");
-            var rect2 = list.GetRect(24f);
-            var width = rect2.width / 4f;
+            var facingRect = list.GetRect(24f);
+            var width = facingRect.width / 4f;
 
-            if (Widgets.ButtonText(new Rect(rect2.x, rect2.y, width, 24f), "South", currentRot == Rot4.South))
+            if (Widgets.ButtonText(new Rect(facingRect.x, facingRect.y, width, 24f), "South", currentRot == Rot4.South))
             {
                 currentRot = Rot4.South;
             }
 
-            if (Widgets.ButtonText(new Rect(rect2.x + width, rect2.y, width, 24f), "East", currentRot == Rot4.East))
+            if (Widgets.ButtonText(new Rect(facingRect.x + width, facingRect.y, width, 24f), "East", currentRot == Rot4.East))
             {
                 currentRot = Rot4.East;
             }
 
-            if (Widgets.ButtonText(new Rect(rect2.x + width * 2f, rect2.y, width, 24f), "North", currentRot == Rot4.North))
+            if (Widgets.ButtonText(new Rect(facingRect.x + width * 2f, facingRect.y, width, 24f), "North", currentRot == Rot4.North))
             {
                 currentRot = Rot4.North;
             }
 
-            if (Widgets.ButtonText(new Rect(rect2.x + width * 3f, rect2.y, width, 24f), "West", currentRot == Rot4.West))
+            if (Widgets.ButtonText(new Rect(facingRect.x + width * 3f, facingRect.y, width, 24f), "West", currentRot == Rot4.West))
             {
                 currentRot = Rot4.West;
             }
@@ -315,7 +315,7 @@ public class Window_MurasamaEditor : Window
                 comp.customIdleRots[i] = list.Slider(comp.customIdleRots[i], -360f, 360f);
 
                 list.Label("Perspective (Taper): " + comp.customIdleTapers[i].ToString("F2"));
-                var old = comp.customIdleTapers[i];
+                var oldTaper = comp.customIdleTapers[i];
                 comp.customIdleTapers[i] = list.Slider(comp.customIdleTapers[i], -1f, 1f);
 
                 var oldFlip = comp.customIdleFlips[i];
@@ -323,7 +323,7 @@ public class Window_MurasamaEditor : Window
 
                 list.CheckboxLabeled("Draw In Front of Pawn", ref comp.customIdleFronts[i]);
 
-                if (old != comp.customIdleTapers[i] || oldFlip != comp.customIdleFlips[i])
+                if (oldTaper != comp.customIdleTapers[i] || oldFlip != comp.customIdleFlips[i])
                 {
                     comp.MarkMeshesDirty();
                 }
