@@ -240,7 +240,7 @@ namespace Murasama
                 // frame, 4 frames and tick 23 give 23 / 5 = 4, and 4 % 4 = 0.
                 int ticksPerFrame = customWeaponTicksPerFrame > 0 ? customWeaponTicksPerFrame : 1;
                 int frameCount = Props != null && Props.weaponFrameCount > 0 ? Props.weaponFrameCount : 1;
-                return (int)((Find.TickManager.TicksGame / ticksPerFrame) % frameCount);
+                return (Find.TickManager.TicksGame / ticksPerFrame) % frameCount;
             }
         }
 

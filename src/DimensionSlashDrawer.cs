@@ -299,7 +299,7 @@ public class DimensionSlashDrawer : MapComponent
             Graphics.DrawMesh(quadMesh, matrix, MurasamaMod.MatDash, 0, null, 0, propBlock);
 
             // Spawn particles at the dashing pawn
-            if (Find.TickManager.TicksGame % 1 == 0 && alpha > 0.1f)
+            if (alpha > 0.1f)
                 ThrowDashParticle(current, map);
         }
     }
@@ -383,7 +383,7 @@ public class DimensionSlashDrawer : MapComponent
             propBlock.SetFloat("_Glow", 10f);
 
             // Steeper slash: widen by 4x
-            var widthMult = MurasamaDimensionSlashUtility.SlashThickness * 4f;
+            var widthMult = MurasamaDimensionSlashUtility.SlashThickness * SLASH_QUAD_WIDTH_MULT;
             var matrix = Matrix4x4.TRS(s.position, Quaternion.Euler(0f, s.rotation, 0f),
                 new Vector3(s.scale, 1f, s.scale * widthMult));
             Graphics.DrawMesh(quadMesh, matrix, MurasamaMod.SlashMaterial, 0, null, 0, propBlock);

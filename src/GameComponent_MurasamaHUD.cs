@@ -9,7 +9,6 @@
  * parry drain.
  */
 using System;
-using Murasama;
 using HarmonyLib;
 using RimWorld;
 using RimWorld.Planet;

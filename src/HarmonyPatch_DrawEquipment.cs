@@ -13,7 +13,6 @@ using RimWorld;
 using Verse;
 using HarmonyLib;
 using UnityEngine;
-using Murasama;
 
 namespace Murasama
 {

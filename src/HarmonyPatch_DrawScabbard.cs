@@ -9,7 +9,6 @@ using Verse;
 using Verse.Sound;
 using HarmonyLib;
 using UnityEngine.Rendering;
-using Murasama;
 
 namespace Murasama
 {

@@ -402,7 +402,6 @@ namespace Murasama
 				sfxBurst.PlayOneShot(new TargetInfo(sequencePawn.Position, sequenceMap, false));
 
 			// 范围秒杀
-			int threshold = 0;
 			foreach (Thing t in GenRadial.RadialDistinctThingsAround(
 				sequencePawn.Position, sequenceMap, AbilityRadius, useCenter: true))
 			{

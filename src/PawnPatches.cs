@@ -163,9 +163,7 @@ namespace Murasama
             // ★ 4. 核心战斗神技：拟真 AoE 多体物理扇形判定伤害
             // ==========================================
             // ★ 动态检测外观预设开启狀況
-            bool isAoeEnabled = animator.customAoeEnabled;
-
-            if (isAoeEnabled)
+            if (animator.customAoeEnabled)
             {
                 // The sweep scales both damages by one factor: with factor 0.5 and defaults it
                 // deals 60 cut and 20 burn to each thing caught.
