@@ -456,13 +456,13 @@ namespace Murasama
                 return;
             }
 
-            // 1. Screen Shake (intensity based on damage)
+            // Screen Shake (intensity based on damage)
             float shakeMag = damageAmount > 50f ? 0.35f : damageAmount > 30f ? 0.2f : 0.1f;
             // Example: 45 damage is above 30 but not above 50, so the shake is 0.2.
             // Null-conditional access skips the shake when there is no camera driver or shaker.
             Find.CameraDriver?.shaker?.DoShake(shakeMag);
 
-            // 3. Visual Sparks (directional bursts)
+            // Visual Sparks (directional bursts)
             int sparkCount = damageAmount > 40f ? 10 : 5;
             // Example: 45 damage throws 10 sparks, while exactly 40 throws only 5.
             for (int i = 0; i < sparkCount; i++)
@@ -474,19 +474,19 @@ namespace Murasama
                 FleckMaker.ThrowMicroSparks(sparkPos, map);
             }
 
-            // 4. Dynamic Lighting Flash (white/silver flash on hit)
+            // Dynamic Lighting Flash (white/silver flash on hit)
             FleckMaker.Static(pos, map, FleckDefOf.ExplosionFlash, Rand.Range(0.8f, 1.6f));
 
-            // 5. Smoke and dust for high-damage hits
+            // Smoke and dust for high-damage hits
             if (damageAmount > 20f)
             {
                 FleckMaker.ThrowSmoke(pos, map, Rand.Range(0.4f, 0.9f));
             }
 
-            // 6. Heat/Fire Glow at impact point
+            // Heat/Fire Glow at impact point
             FleckMaker.ThrowFireGlow(pos, map, Rand.Range(0.5f, 1.2f));
 
-            // 7. Ground dust puffs for heavy hits
+            // Ground dust puffs for heavy hits
             if (damageAmount > 40f)
             {
                 // Flattened the same way as the sparks: three puffs, each at most 0.6 cells out.
@@ -498,7 +498,7 @@ namespace Murasama
                 }
             }
 
-            // 8. Ignition: small chance to ignite flesh targets on heavy hits
+            // Ignition: small chance to ignite flesh targets on heavy hits
             if (target is Pawn pawn && pawn.RaceProps.IsFlesh && damageAmount > 10f)
             {
                 // Only flesh pawns hit for more than 10 damage can ignite. Example: 45 damage
@@ -511,7 +511,7 @@ namespace Murasama
                 }
             }
 
-            // 9. Line Slashes for high-damage hits
+            // Line Slashes for high-damage hits
             var slashDrawer = map.GetComponent<DimensionSlashDrawer>();
             // Lines are drawn only when the map has the slash drawer component and damage exceeds
             // 15. Example: 45 damage draws 2 red lines, and 70 draws 4 white ones.

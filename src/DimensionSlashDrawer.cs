@@ -553,7 +553,7 @@ public class DimensionSlashDrawer : MapComponent
         }
     }
 
-    // ─── Internal structs ────────────────────────────────────────────────────
+    // ─── Internal classes ────────────────────────────────────────────────────
 
     private class SlashInstance
     {

@@ -129,7 +129,7 @@ public static class HarmonyPatch_DrawEquipment
             slashMeshesFlip[i] = MakeQuadMesh(1f, 1f, uvYMin, uvYMax, true,  taper);
         }
 
-        // ── 4-frame esttace finish/power-throw mesh ──────────────────────
+        // ── 4-frame counter finish/power-throw mesh ──────────────────────
         finishMeshes     = new Mesh[4];
         finishMeshesFlip = new Mesh[4];
         float fH = 1f / 4f;
@@ -197,7 +197,7 @@ public static class HarmonyPatch_DrawEquipment
         // No animator comp = plain weapon, let vanilla handle it.
         if (animComp == null) return true;
 
-        // ── Esttace finish / power throw ─────────────────────────────────
+        // ── Counter finish / power throw ─────────────────────────────────
         var holder = eq.ParentHolder as Pawn_EquipmentTracker;
         // Null when the weapon is not held in a pawn's equipment tracker; the power-throw check is
         // then skipped.

@@ -27,7 +27,7 @@ public static class HarmonyPatch_DrawScabbard
     static Mesh auraMesh;
     static MaterialPropertyBlock auraProps;
 
-    // ── Cardinal [idle][frame] meshes ────────────────────────────────────
+    // ── Cardinal [facing][frame] meshes ────────────────────────────────────
     static Mesh[][] scabbardMeshes = new Mesh[4][];
     static Mesh[][] scabbardDraftedMeshes = new Mesh[4][];
 

@@ -213,7 +213,7 @@ namespace Murasama
                                     new Color(1f, 0.2f, 0f, 0.9f), // Crimson
                                     5,
                                     10,
-                                    false // No expansion
+                                    false // Not a phase-1 effect
                                 );
                             }
                         }

@@ -170,7 +170,7 @@ namespace Murasama
 			ExecutePhase0();
 		}
 
-		// 每 tick 调用
+		// 每帧调用
 		public static void TickSequence(float deltaTime)
 		{
 			// The timing comes only from real time, not from the deltaTime argument.
@@ -210,7 +210,7 @@ namespace Murasama
 				}
 			}
 
-			// G1 ambient tint fade-in
+			// Ambient tint fade-in
 			if (!burstFired)
 			{
 				// The frozen tint ramps up over the first 0.5 s, reaching half strength at 0.25 s.
