@@ -1,10 +1,10 @@
 /*
- * Defines a per-map component that draws short-lived effects. Add methods queue instances into
- * four lists of countdowns. MapComponentTick counts these down once per game tick and removes expired ones.
- * MapComponentUpdate runs every frame: it advances the slash sequence with a clamped real-time
- * delta, then draws dash trails, the mirror overlay and the queued instances, but only while its
- * map is on screen. Opacity comes from the fraction of life left, and a shared spawn counter
- * stacks overlapping instances by height until ResetSpawnOrder is called.
+ * Defines a per-map component that draws short-lived effects. Add methods queue instances into four
+ * lists of countdowns. MapComponentTick counts these down once per game tick and removes expired
+ * ones. MapComponentUpdate runs every frame: it advances the slash sequence with a clamped
+ * real-time delta, then draws dash trails, the mirror overlay and the queued instances, but only
+ * while its map is on screen. Opacity comes from the fraction of life left, and a shared spawn
+ * counter stacks overlapping instances by height until ResetSpawnOrder is called.
  */
 using System.Collections.Generic;
 using RimWorld;

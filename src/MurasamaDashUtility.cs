@@ -226,10 +226,10 @@ namespace Murasama
                         float particleSize = murasamaComp?.customDashImpactParticleSize ?? 1.0f;
                         float particleVelocity = murasamaComp?.customDashImpactParticleVelocity ?? 5.0f;
 
-                        // Horizontal speed is 0.6 to 1.2 times particleVelocity, so 3 to 6 with the default,
-                        // swung up to 30 degrees around the vertical axis. The vertical part is
-                        // then replaced with a value from 1.5 to 3.5, and each fleck lives 0.4 to
-                        // 0.8 in the air.
+                        // Horizontal speed is 0.6 to 1.2 times particleVelocity, so 3 to 6 with the
+                        // default, swung up to 30 degrees around the vertical axis. The vertical
+                        // part is then replaced with a value from 1.5 to 3.5, and each fleck lives
+                        // 0.4 to 0.8 in the air.
                         for (int k = 0; k < particleCount; k++)
                         {
                             // Radiate outwards in a cone along the direction of travel, with massive upward lift!
